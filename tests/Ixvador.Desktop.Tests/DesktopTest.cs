@@ -25,13 +25,13 @@ public abstract class DesktopTest : IDisposable
     private readonly string _buildServerUrl = $"http://127.0.0.1:{FreePort()}/";
     private LocalApiHost? _host;
     private HttpClient? _api;
+    private byte[] _zip = [];
 
     protected DesktopOptions Options { get; } = new();
     /// <summary>
     /// Served at /manifest.json; an empty manifest is answered with 404.
     /// </summary>
     protected string Manifest { get; set; } = "";
-    protected byte[] Zip { get; set; } = [];
     protected int ZipDownloads { get; private set; }
     protected HttpClient Api => _api ??= new HttpClient { BaseAddress = new Uri(Options.LocalApiUrl) };
     protected static string InstalledRoot => Path.Combine(WebBuildUpdater.GetWebBuildRoot(), "current");
@@ -74,8 +74,8 @@ public abstract class DesktopTest : IDisposable
             }
         }
 
-        Zip = stream.ToArray();
-        sha256 ??= Convert.ToHexString(SHA256.HashData(Zip));
+        _zip = stream.ToArray();
+        sha256 ??= Convert.ToHexString(SHA256.HashData(_zip));
         Manifest = JsonSerializer.Serialize(new { version, url = _buildServerUrl + "web.zip", sha256 });
     }
 
@@ -106,7 +106,7 @@ public abstract class DesktopTest : IDisposable
 
             var isZip = context.Request.Url!.AbsolutePath == "/web.zip";
             ZipDownloads += isZip ? 1 : 0;
-            var body = isZip ? Zip : Encoding.UTF8.GetBytes(Manifest);
+            var body = isZip ? _zip : Encoding.UTF8.GetBytes(Manifest);
             context.Response.StatusCode = body.Length == 0 ? 404 : 200;
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
