@@ -63,19 +63,29 @@ public sealed class WebBuildUpdater
             File.Delete(tempZip);
         }
 
-        await DownloadFileAsync(manifest.Url, tempZip, cancellationToken);
-
-        if (!string.IsNullOrWhiteSpace(manifest.Sha256))
+        string? extractedRoot;
+        try
         {
-            await VerifySha256Async(tempZip, manifest.Sha256, cancellationToken);
+            await DownloadFileAsync(manifest.Url, tempZip, cancellationToken);
+
+            if (!string.IsNullOrWhiteSpace(manifest.Sha256))
+            {
+                await VerifySha256Async(tempZip, manifest.Sha256, cancellationToken);
+            }
+
+            reportStatus?.Invoke("Installing latest web app...");
+            ZipFile.ExtractToDirectory(tempZip, tempRoot, overwriteFiles: true);
+            extractedRoot = FindWebRoot(tempRoot);
+            if (extractedRoot == null)
+            {
+                throw new InvalidOperationException("Downloaded web build does not contain index.html.");
+            }
         }
-
-        reportStatus?.Invoke("Installing latest web app...");
-        ZipFile.ExtractToDirectory(tempZip, tempRoot, overwriteFiles: true);
-        var extractedRoot = FindWebRoot(tempRoot);
-        if (extractedRoot == null)
+        catch (Exception) when (HasIndex(currentWebRoot))
         {
-            throw new InvalidOperationException("Downloaded web build does not contain index.html.");
+            // A failed download or a bad build leaves the installed build in place, so start it.
+            reportStatus?.Invoke("Web app update failed. Starting installed app...");
+            return currentWebRoot;
         }
 
         SafeDeleteDirectory(currentWebRoot, webBuildRoot);

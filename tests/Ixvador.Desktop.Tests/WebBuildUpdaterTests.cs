@@ -23,16 +23,18 @@ public sealed class WebBuildUpdaterTests : DesktopTest
     }
 
     [Fact]
-    public async Task AWrongChecksumOrAZipWithoutIndexThrowsAndKeepsTheInstalledBuild()
+    public async Task AWrongChecksumOrAZipWithoutIndexKeepsTheInstalledBuildOrThrowsWithNone()
     {
         var updater = new WebBuildUpdater(Options);
+        Publish("2.0.0", new() { ["index.html"] = "v2" }, sha256: new string('0', 64));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => updater.UpdateAsync());
         Publish("1.0.0", new() { ["index.html"] = "v1" });
         await updater.UpdateAsync();
 
         Publish("2.0.0", new() { ["index.html"] = "v2" }, sha256: new string('0', 64));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => updater.UpdateAsync());
+        Assert.Equal(InstalledRoot, await updater.UpdateAsync());
         Publish("3.0.0", new() { ["dist/readme.txt"] = "no page" });
-        await Assert.ThrowsAsync<InvalidOperationException>(() => updater.UpdateAsync());
+        Assert.Equal(InstalledRoot, await updater.UpdateAsync());
 
         Assert.Equal("v1", File.ReadAllText(Path.Combine(InstalledRoot, "index.html")));
         Assert.Equal("1.0.0", InstalledVersion);
