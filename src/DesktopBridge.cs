@@ -82,13 +82,12 @@ public sealed class DesktopBridge
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT catalog_json FROM offline_catalog WHERE id = 1";
 
-            // A missing row or a null value yields "{}", and any failure does too, so callers
-            // cannot tell an empty catalog from an error.
+            // A missing row or a null value yields "{}"; a failure is returned as an error.
             return cmd.ExecuteScalar() as string ?? "{}";
         }
-        catch
+        catch (Exception ex)
         {
-            return "{}";
+            return Error(ex);
         }
     }
 
