@@ -243,12 +243,14 @@ public sealed class DesktopBridge
         {
             var printerName = GetSetting("printer_name");
             var dialog = new PrintDialog();
+            using var printServer = string.IsNullOrWhiteSpace(printerName) ? null : new LocalPrintServer();
+            using var printQueue = printServer == null ? null : new PrintQueue(printServer, printerName);
 
-            if (!string.IsNullOrWhiteSpace(printerName))
+            if (printQueue != null)
             {
                 // Preselects the saved printer in the dialog. A name that is no longer installed
                 // makes PrintQueue throw, which is returned as an error.
-                dialog.PrintQueue = new PrintQueue(new LocalPrintServer(), printerName);
+                dialog.PrintQueue = printQueue;
             }
 
             var block = new TextBlock
