@@ -268,6 +268,9 @@ public sealed class DesktopBridge
                 return Ok(new { cancelled = true });
             }
 
+            // The block is in no window, so it gets its size here; unsized, it prints blank.
+            block.Measure(new Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight));
+            block.Arrange(new Rect(block.DesiredSize));
             dialog.PrintVisual(block, "ObdeZo Receipt");
 
             return Ok();
