@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using System.IO;
-using System.Text;
+using System.Text.Json;
 
 /// <summary>
 /// Small ASP.NET Core host that serves the offline POS API and, when found,
@@ -136,7 +136,7 @@ public sealed class LocalApiHost : IAsyncDisposable
                 sales.Add(new
                 {
                     localId = reader.GetString(0),
-                    payload = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(reader.GetString(1)),
+                    payload = JsonSerializer.Deserialize<JsonElement>(reader.GetString(1)),
                     createdAt = reader.GetInt64(2),
                 });
             }
